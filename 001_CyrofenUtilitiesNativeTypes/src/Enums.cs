@@ -235,4 +235,24 @@ namespace Cyrofen.Utilities.NativeTypes
         /// </summary>
         MONITOR_DEFAULTTONEAREST = 0x00000002,
     }
+
+    [Flags]
+    public enum SWP_Flags : uint
+    {
+        SWP_NOSIZE = 0x0001,
+        SWP_NOMOVE = 0x0002,
+        SWP_NOZORDER = 0x0004,
+        SWP_NOACTIVATE = 0x0010,
+        SWP_SHOWWINDOW = 0x0040,
+        SWP_HIDEWINDOW = 0x0080
+    }
+
+    /// <summary>
+    /// Shell special folder identifiers.
+    /// </summary>
+    public enum CSIDL : int
+    {
+        CSIDL_DRIVES = 0x0011,
+        CSIDL_NETWORK = 0x0012
+    }
 }

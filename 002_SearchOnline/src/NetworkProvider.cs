@@ -5,7 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Windows.Media.Imaging;
 
-using Cyrofen.Utilities.FileUtils;
+using static Cyrofen.Utilities.FileUtils;
 using Providers;
 
 namespace SearchOnline
@@ -14,6 +14,7 @@ namespace SearchOnline
   /// Template provider over the installed content library; the database is created once here and
   /// only its ContentRoot is swapped by InitializeRootPath.
   /// </summary>
+  [SearchProvider]
   public class NetworkProvider : Cyrofen.Utilities.PropertyChangeNotifier, ITemplateProvider
   {
     #region Data Members

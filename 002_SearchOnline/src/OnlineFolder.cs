@@ -58,7 +58,7 @@ namespace SearchOnline
       foreach (ISearchFolder subfolder in Subfolders)
       {
         // Case-insensitive match against this folder's path joined with the relative path.
-        if (String.Compare(subfolder.Path, Path.Combine(Path, pathToFind), true) == 0)
+        if (String.Compare(subfolder.Path, System.IO.Path.Combine(Path, pathToFind), true) == 0)
           return subfolder;
       }
       return null;
@@ -182,7 +182,7 @@ namespace SearchOnline
       get
       {
         if (m_ParentFolder == null) return Title;
-        return Path.Combine(m_ParentFolder.FullDisplayName, Title);
+        return System.IO.Path.Combine(m_ParentFolder.FullDisplayName, Title);
       }
     }
 

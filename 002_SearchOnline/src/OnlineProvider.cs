@@ -347,7 +347,7 @@ namespace SearchOnline
         {
             switch (assetType)
             {
-                case AssetType.Imagelist:
+                case AssetType.ImageList:
                 case AssetType.Template:
                 case AssetType.Font:
                 case AssetType.Comp:

@@ -44,15 +44,15 @@ namespace SearchOnline
             // leaves the list empty, and Search then returns without querying.
             if (includeFilterList.Contains(".CPT"))
             {
-                m_AssetTypes.Add(AssetType.PatternBitmap);
+                m_AssetTypes.Add(AssetType.BitmapPattern);
                 m_AssetTypes.Add(AssetType.ImageList);
-                m_AssetTypes.Add(AssetType.FrameBitmap);
-                m_AssetTypes.Add(AssetType.Bitmap);
+                m_AssetTypes.Add(AssetType.PhotoFrame);
+                m_AssetTypes.Add(AssetType.Photo);
                 m_AssetTypes.Add(AssetType.PhotoObject);                  
             }
             if (includeFilterList.Contains(".PAT"))
             {
-                m_AssetTypes.Add(AssetType.PatternVector);
+                m_AssetTypes.Add(AssetType.VectorPattern);
             }
             if (includeFilterList.Contains(".TTF"))
             {
@@ -395,7 +395,7 @@ namespace SearchOnline
 
                         switch (m_AssetTypes[i])
                         {
-                            case AssetType.PatternBitmap:
+                            case AssetType.BitmapPattern:
                                 sSearch += "asset_type:patternbitmap";
                                 break;
                             case AssetType.ImageList:
@@ -404,10 +404,10 @@ namespace SearchOnline
                             case AssetType.Font:
                                 sSearch += "asset_type:font";
                                 break;
-                            case AssetType.FrameBitmap:
+                            case AssetType.PhotoFrame:
                                 sSearch += "asset_type:framebitmap";
                                 break;
-                            case AssetType.Bitmap:
+                            case AssetType.Photo:
                                 sSearch += "asset_type:bitmap";
                                 break;
                             case AssetType.PhotoObject:
@@ -416,7 +416,7 @@ namespace SearchOnline
                             case AssetType.Template:
                                 sSearch += "asset_type:template";
                                 break;
-                            case AssetType.PatternVector:
+                            case AssetType.VectorPattern:
                                 sSearch += "asset_type:patternvector";
                                 break;
                             case AssetType.Vector:

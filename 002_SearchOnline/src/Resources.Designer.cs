@@ -132,7 +132,7 @@ namespace SearchOnline {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to All Content.
+        ///   Looks up a localized string similar to {0} Content.
         /// </summary>
         public static string RootFolderName {
             get {

@@ -15,5 +15,7 @@ namespace Providers {
         Template,
         Font,
         PhotoObject,
+        Comp,
+        SourceAndComp,
     }
 }

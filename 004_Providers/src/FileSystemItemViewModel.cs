@@ -159,4 +159,15 @@ namespace Providers
             return nReturn;
         }
     }
+
+    /// <summary>
+    /// Orders folders by title, ignoring case.
+    /// </summary>
+    public class SortFoldersByTitle : IComparer<ISearchFolder>
+    {
+        public int Compare(ISearchFolder folder1, ISearchFolder folder2)
+        {
+            return String.Compare(folder1.Title, folder2.Title, true);
+        }
+    }
 }

@@ -1,4 +1,3 @@
-using SpecSearchDialog.ViewModels;
 
 namespace Providers
 {

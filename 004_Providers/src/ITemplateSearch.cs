@@ -1,5 +1,4 @@
 using System.Windows;
-using SpecSearchDialog.ViewModels;
 
 namespace Providers
 {

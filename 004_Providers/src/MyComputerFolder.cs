@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using Cyrofen.Utilities;
-using Cyrofen.Utilities.VirtualControl;
-using Cyrofen.Utilities.VirtualControl.Common;
-using Cyrofen.Utilities.VirtualControl.Presentation;
-using Cyrofen.Utilities.VirtualControl.Services;
 using Cyrofen.Utilities.NativeTypes;
 
 namespace Providers

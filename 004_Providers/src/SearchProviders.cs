@@ -228,11 +228,12 @@ namespace Providers
             string strSearches = Path.Combine(
                 Path.GetDirectoryName(GetType().Assembly.Location), "Searches");
 
+            ContentDiscProviders.AddRange(LegacyContentDiscProviders);
+
             // Clipart provider initialization
             string strClipartDll = Path.Combine(strSearches, "SearchClipart.dll");
             if (!File.Exists(strClipartDll))
             {
-                // Returning here also means the legacy disc providers are never added.
                 return;
             }
             
@@ -265,8 +266,6 @@ namespace Providers
                     searchContentProviderClipart.ContentDiscInfo = disc;
                 }
             }
-
-            ContentDiscProviders.AddRange(LegacyContentDiscProviders);
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ namespace Providers {
                     if (m_bSortRequired &&
                         !CancellationPending &&
                         !m_Provider.LocalSearch.Running &&
-                        !m_Provider.OnlineSearch.Running) {
+                        (m_Provider.OnlineSearch == null || !m_Provider.OnlineSearch.Running)) {
 
                         lock (m_ModifyingResultsLock) {
                             Results.Sort(m_SortComparer);

@@ -83,6 +83,16 @@ namespace SearchFotolia
 
         public string[] SupportedLanguages { get { return null; } }
 
+        public int DisplayContentIndex { get; set; }
+
+        public bool IsCheckingAvailability { get { return false; } }
+
+        public bool RejectDownloadRequestAndWarn(AssetType assetType, bool bAutoWarn = true) { return false; }
+
+        public string GetLocalPath(ISearchResultViewModel item, bool bQuery) { return item.TargetPath; }
+
+        public bool GetLocalPaths(SearchList<ISearchResultViewModel> items) { return true; }
+
         /// <summary>
         /// badgeIndex is ignored, and every index gets the same frozen icon.
         /// </summary>

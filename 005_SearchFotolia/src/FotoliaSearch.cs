@@ -172,7 +172,7 @@ namespace SearchFotolia
                                             .Replace("us.fotolia.com", m_LangWebSite);
 
                         WebItemViewModel webResult =
-                            new WebItemViewModel(Provider, strTitle, null, strLinkURL, strThumbnail400URL, strThumbnailURL, null, 0);
+                            new WebItemViewModel(Provider, strTitle, null, strLinkURL, strThumbnail400URL, strThumbnailURL, null, badge: 0);
                         Debug.Assert(m_LogoURI!= null);
                         webResult.Logo = m_LogoURI;
 

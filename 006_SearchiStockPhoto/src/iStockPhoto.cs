@@ -114,6 +114,16 @@ namespace SearchiStockPhoto
 
         public String[] SupportedLanguages { get { return null; } }
 
+        public int DisplayContentIndex { get; set; }
+
+        public bool IsCheckingAvailability { get { return false; } }
+
+        public bool RejectDownloadRequestAndWarn(AssetType assetType, bool bAutoWarn = true) { return false; }
+
+        public string GetLocalPath(ISearchResultViewModel item, bool bQuery) { return item.TargetPath; }
+
+        public bool GetLocalPaths(SearchList<ISearchResultViewModel> items) { return true; }
+
         public Object Badge(int badgeIndex)
         {
             // Double-checked lock so the badge image is created once; Freeze makes it usable from
@@ -380,7 +390,7 @@ namespace SearchiStockPhoto
 
                         
                         WebItemViewModel webResult = new WebItemViewModel(provider, title, null,
-                            link, imgLarge, imgThumb, null, 0);
+                            link, imgLarge, imgThumb, null, badge: 0);
 
                         webResult.Logo = m_LogoURI;
                         Results.Add(webResult);
