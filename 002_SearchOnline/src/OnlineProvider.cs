@@ -826,7 +826,7 @@ namespace SearchOnline
                     // 100 templates, nStart is 26, so the value is (26 − 1) / 100 × 100 = 25.
                     pThis.CategoryCacheProgress = ((double)(nStart - 1) / (double)nTotalNumTemplates) * 100.0;
                 }
-            } while (nStart < nTotalNumTemplates);
+            } while (nStart <= nTotalNumTemplates);
             // Progress changes inside the loop are not announced. Listeners hear about progress
             // only after a restart and once the loop is finished.
             pThis.NotifyPropertyChanged("CategoryCacheProgress");
