@@ -13,9 +13,21 @@ namespace Providers
         {
             URI = path;
             ThumbnailURI = path;
-            Title = System.IO.Path.GetFileName(path);
             UniqueName = Title;
             Provider = SearchProviders.kFileSystemProviderGuid;
+        }
+
+        /// <summary>
+        /// The title follows the URI, so a renamed file shows its new name.
+        /// </summary>
+        public override string URI
+        {
+            get { return base.URI; }
+            set
+            {
+                base.URI = value;
+                Title = System.IO.Path.GetFileName(value);
+            }
         }
 
         /// <summary>
@@ -46,9 +58,18 @@ namespace Providers
         public FileSystemFolder(string path)
             : base(path)
         {
-            // A drive root has no name of its own, so it keeps its path, such as "C:\".
-            string name = System.IO.Path.GetFileName(path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
-            Title = (name.Length > 0) ? name : path;
+        }
+
+        public override string URI
+        {
+            get { return base.URI; }
+            set
+            {
+                base.URI = value;
+                // A drive root has no name of its own, so it keeps its path, such as "C:\".
+                string name = System.IO.Path.GetFileName(value.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
+                Title = (name.Length > 0) ? name : value;
+            }
         }
 
         public string Path

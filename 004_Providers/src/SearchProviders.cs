@@ -85,6 +85,10 @@ namespace Providers
             InitializeCyrofenContentSearchProvider(boxInfo.CanUseInternet && ContentOnline, boxInfo.AppLangDir);
             InitializeMediaCollection(boxInfo.Media, boxInfo.AppLangDir, ContentOnline);
             LocalSearchProvider.Language = boxInfo.AppLangDir;
+            foreach (IProvider libraryProvider in OnlineLibraryProviders)
+            {
+                libraryProvider.Language = boxInfo.AppLangDir;
+            }
         }
 
         /// <summary>
@@ -228,6 +232,10 @@ namespace Providers
             string strSearches = Path.Combine(
                 Path.GetDirectoryName(GetType().Assembly.Location), "Searches");
 
+            foreach (IProvider legacyProvider in LegacyContentDiscProviders)
+            {
+                legacyProvider.Language = language;
+            }
             ContentDiscProviders.AddRange(LegacyContentDiscProviders);
 
             // Clipart provider initialization

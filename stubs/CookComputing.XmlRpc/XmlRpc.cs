@@ -4,6 +4,7 @@
 // string, int, bool, XmlRpcStruct, object and plain structs.
 using System;
 using System.Collections;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -85,9 +86,10 @@ namespace CookComputing.XmlRpc
     }
 
     /// <summary>
-    /// An XML-RPC struct received without a declared C# type: member name to value.
+    /// An XML-RPC struct received without a declared C# type: member name to value, enumerated in
+    /// the order of the reply.
     /// </summary>
-    public class XmlRpcStruct : Hashtable
+    public class XmlRpcStruct : OrderedDictionary
     {
     }
 
@@ -402,7 +404,7 @@ namespace CookComputing.XmlRpc
             foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 string name = MemberName(field);
-                if (source.ContainsKey(name))
+                if (source.Contains(name))
                     field.SetValue(target, ToType(source[name], field.FieldType));
             }
             return target;

@@ -74,6 +74,14 @@ namespace SearchProviders.Tests
       Assert.Equal(new[] { "red", "OR", "blue" }, search.Tokens);
       Assert.Matches(search.RegularExp, "blue.cdt");
 
+      search = NewSearch(m_Folder, "red car flyer");
+      Assert.Matches(search.RegularExp, "flyer red car.cdt");
+      Assert.DoesNotMatch(search.RegularExp, "red car blue.cdt");
+
+      search = NewSearch(m_Folder, "red car -blue");
+      Assert.Matches(search.RegularExp, "red car green.cdt");
+      Assert.DoesNotMatch(search.RegularExp, "red car blue.cdt");
+
       search = NewSearch(m_Folder, "\"Big Red\" flyer");
       Assert.Equal(new[] { "\"big red\"", "flyer" }, search.Tokens);
       Assert.Matches(search.RegularExp, "flyer big   red.cdt");

@@ -357,7 +357,7 @@ namespace Providers.Helpers
 
                             if (search.Length > 0)
                             {
-                                string temp = search;
+                                string temp = "(" + search + ")";
                                 // Operators combine left to right: each new term wraps the whole
                                 // expression built so far, so "a b | c" becomes (a AND b) OR c.
                                 if (bOr == true)
