@@ -26,8 +26,13 @@ namespace Providers
             set
             {
                 base.URI = value;
-                Title = System.IO.Path.GetFileName(value);
+                Title = TitleOf(value);
             }
+        }
+
+        protected virtual string TitleOf(string path)
+        {
+            return System.IO.Path.GetFileName(path);
         }
 
         /// <summary>
@@ -60,16 +65,11 @@ namespace Providers
         {
         }
 
-        public override string URI
+        protected override string TitleOf(string path)
         {
-            get { return base.URI; }
-            set
-            {
-                base.URI = value;
-                // A drive root has no name of its own, so it keeps its path, such as "C:\".
-                string name = System.IO.Path.GetFileName(value.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
-                Title = (name.Length > 0) ? name : value;
-            }
+            // A drive root has no name of its own, so it keeps its path, such as "C:\".
+            string name = System.IO.Path.GetFileName(path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
+            return (name.Length > 0) ? name : path;
         }
 
         public string Path
