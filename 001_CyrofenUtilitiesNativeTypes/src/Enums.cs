@@ -71,21 +71,30 @@ namespace Cyrofen.Utilities.NativeTypes
     }
 
     /// <summary>
-    /// Explicit layout mirrors a native union: the four fields at offset 4 overlap, and uType
-    /// decides which one is meaningful; reading the others gives the same bytes reinterpreted.
+    /// uType, then the union at pointer alignment: offset 4 in a 32-bit process, 8 in a 64-bit
+    /// one. uType decides which union member is meaningful.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
+    [StructLayout(LayoutKind.Sequential)]
     public struct STRRET
     {
-        [FieldOffset(0)]
         public uint uType;
-        [FieldOffset(4)]
+        public STRRET_UNION Data;
+    }
+
+    /// <summary>
+    /// Explicit layout mirrors the native union: the four fields overlap, and reading the others
+    /// gives the same bytes reinterpreted. The size holds cStr's inline text of MAX_PATH bytes.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 260, Pack = 8)]
+    public struct STRRET_UNION
+    {
+        [FieldOffset(0)]
         public IntPtr pOleStr;  // Must be freed with CoTaskMemFree.
-        [FieldOffset(4)]
+        [FieldOffset(0)]
         public IntPtr pStr;
-        [FieldOffset(4)]
+        [FieldOffset(0)]
         public uint uOffset;
-        [FieldOffset(4)]
+        [FieldOffset(0)]
         public IntPtr cStr;
     }
 

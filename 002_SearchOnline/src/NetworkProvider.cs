@@ -30,7 +30,7 @@ namespace SearchOnline
     private List<string> m_TemplateIndustries = null;
     private Dictionary<string, CachedMetaData> m_FileToMetadata = null;
     private Dictionary<string, SearchList<ISearchResultViewModel>> m_CategoryDictionary = null;
-    private bool m_bReadMetaData = false;
+    private volatile bool m_bReadMetaData = false;
     private double m_CategoryCacheProgress;
 
     #endregion
@@ -89,6 +89,16 @@ namespace SearchOnline
       // This is the folder on disk containing content folders.  The sqlite database
       // file is found in LibraryPath.
       m_Database.ContentRoot = path;
+
+      // what was cached from the old root is read again from the new one
+      lock (this)
+      {
+        m_bReadMetaData = false;
+        m_TemplateTypes = null;
+        m_TemplateIndustries = null;
+        m_CategoryDictionary = null;
+        m_FileToMetadata = null;
+      }
 
       // model changed
       RootFolder = new NetworkRootFolder(this, m_Database);
@@ -286,9 +296,9 @@ namespace SearchOnline
         {
           Thread theThread = new Thread(new ParameterizedThreadStart(CheckAvailability));
           theThread.IsBackground = true;
-          theThread.Start(this);
-          // remember that we are in the middle of checking now
+          // remember that we are in the middle of checking now, before the check can answer
           m_IsAvailable = false;
+          theThread.Start(this);
         }
         return (bool)m_IsAvailable;
       }
@@ -328,9 +338,9 @@ namespace SearchOnline
 
     public List<string> GetTemplateTypes()
     {
-      // The three lists and dictionaries are all assigned together in ReadMetaData, so a non-null
-      // list means the cache has been or is being built.
-      if (m_TemplateTypes != null)
+      // The lists and dictionaries are handed out only once ReadMetaData has finished them, so
+      // no caller sees a list that another thread is still filling.
+      if (m_bReadMetaData)
       {
         return m_TemplateTypes;
       }
@@ -346,7 +356,7 @@ namespace SearchOnline
 
     public List<string> GetTemplateIndustries()
     {
-      if (m_TemplateIndustries != null)
+      if (m_bReadMetaData)
       {
         return m_TemplateIndustries;
       }
@@ -368,7 +378,7 @@ namespace SearchOnline
         return null;
       }
 
-      if (m_FileToMetadata == null)
+      if (!m_bReadMetaData)
       {
         // this might be the thing that does the search the first time it's accessed
         lock (this)
@@ -391,7 +401,7 @@ namespace SearchOnline
     {
       get
       {
-        if (m_CategoryDictionary != null)
+        if (m_bReadMetaData)
         {
           return m_CategoryDictionary;
         }

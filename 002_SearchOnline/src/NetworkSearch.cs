@@ -191,6 +191,8 @@ namespace SearchOnline
       int currentRelativePath_ID = 0;
       int fileID = 0;
 
+      // ReadNext closes the reader at the end; using closes it on a cancel or an error too
+      using (reader)
       while (m_Provider.Database.ReadNext(reader, out fileID, out currentFileName, out currentRelativePath_ID))
       {
         // user bailout

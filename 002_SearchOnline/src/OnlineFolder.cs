@@ -94,12 +94,13 @@ namespace SearchOnline
               m_subFolders.Sort(new SortFoldersByTitle());
             }
 
-            // Any exception leaves AreChildrenLoaded false, so the next read tries again and may
-            // add the same children twice.
+            // Any exception leaves AreChildrenLoaded false, so the next read tries again; the
+            // children added before it are dropped so that none is listed twice.
             AreChildrenLoaded = true;
           }
           catch (Exception)
           {
+            m_subFolders.Clear();
           }
         }
 
@@ -168,9 +169,10 @@ namespace SearchOnline
       {
         if (base.URI == null)
         {
-          // Throws if the node has no path attribute; " >> " separators become backslashes, e.g.
+          // A node with no path attribute has no URI; " >> " separators become backslashes, e.g.
           // "A >> B" gives "A\B".
-          base.URI = GetAttribute("path").Replace(" >> ", "\\");
+          string path = GetAttribute("path");
+          base.URI = (path != null) ? path.Replace(" >> ", "\\") : null;
         }
         
         return base.URI; 

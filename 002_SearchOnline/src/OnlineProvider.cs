@@ -438,7 +438,7 @@ namespace SearchOnline
             }
 
             // If every item came from the tray, there is nothing left to download, and the result
-            // is true.
+            // is true. Without an asset manager the other items can't be had.
             if (DigitalAssetManager != null && strTargetURIs != "")
             {
                 if (DigitalAssetManager.DownloadAssets(strTargetURIs, false, strDownloadFolderFoundIn))
@@ -451,8 +451,12 @@ namespace SearchOnline
                         }
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
-            return true;
+            return DigitalAssetManager != null || strTargetURIs == "";
         }
 
         private bool ValidateDownload(String downloadFilePath)
@@ -531,19 +535,25 @@ namespace SearchOnline
                     if (FileUtils.PackageTrayIO.Exists(tray, trayFilename))
                     {
                         string accessFile = FileUtils.PackageTrayIO.GetAccessFilename(tray, trayFilename);
-                        if (accessFile != null)
+                        try
                         {
-                            // The package returns a path with forward slashes, so they are turned
-                            // into backslashes before copying. Copy overwrites any existing file
-                            // at the target.
-                            File.Copy(accessFile.Replace('/', '\\'), downloadFilePath, true);                           
-                            if (ValidateDownload(downloadFilePath))
+                            if (accessFile != null)
                             {
-                                bFileCopied = true;
+                                // The package returns a path with forward slashes, so they are turned
+                                // into backslashes before copying. Copy overwrites any existing file
+                                // at the target.
+                                File.Copy(accessFile.Replace('/', '\\'), downloadFilePath, true);                           
+                                if (ValidateDownload(downloadFilePath))
+                                {
+                                    bFileCopied = true;
+                                }
                             }
                         }
-                        // The access file is closed whether or not the copy happened.
-                        FileUtils.PackageTrayIO.CloseAccessFile(accessFile);
+                        finally
+                        {
+                            // The access file is closed whether or not the copy happened.
+                            FileUtils.PackageTrayIO.CloseAccessFile(accessFile);
+                        }
                     }
                 }
                 return bFileCopied;
@@ -629,7 +639,9 @@ namespace SearchOnline
                         }
                     }
                 }
-                return m_IsAvailable.Value;
+                // A connection change may clear the value again once the lock is released; that
+                // reads as not available until the next check.
+                return m_IsAvailable.GetValueOrDefault();
             }
             set
             {
@@ -683,8 +695,14 @@ namespace SearchOnline
                     // The template category cache fully populated, then dump it so we can re-fetch all
                     if (CategoryCacheProgress == 100)
                     {
-                        m_FileToMetadata.Clear();
-                        m_CategoryDictionary.Clear();
+                        lock (m_FileToMetadata)
+                        {
+                            m_FileToMetadata.Clear();
+                        }
+                        lock (m_CategoryDictionary)
+                        {
+                            m_CategoryDictionary.Clear();
+                        }
                         m_bStartReadAllTemplatesOnBackground = false;
 
                         CategoryCacheProgress = 0;
@@ -748,7 +766,10 @@ namespace SearchOnline
                 }
             }
             CachedMetaData cachedMetaData = null;
-            m_FileToMetadata.TryGetValue(filePath, out cachedMetaData);
+            lock (m_FileToMetadata)
+            {
+                m_FileToMetadata.TryGetValue(filePath, out cachedMetaData);
+            }
             return cachedMetaData;
         }
 
@@ -807,8 +828,14 @@ namespace SearchOnline
             {
                 if (pThis.m_bRestartCurrentFetch)
                 {
-                    pThis.m_CategoryDictionary.Clear();
-                    pThis.m_FileToMetadata.Clear();
+                    lock (pThis.m_CategoryDictionary)
+                    {
+                        pThis.m_CategoryDictionary.Clear();
+                    }
+                    lock (pThis.m_FileToMetadata)
+                    {
+                        pThis.m_FileToMetadata.Clear();
+                    }
                     pThis.CategoryCacheProgress = 0;
                     pThis.NotifyPropertyChanged("CategoryCacheProgress");
 
@@ -826,7 +853,16 @@ namespace SearchOnline
                     // 100 templates, nStart is 26, so the value is (26 − 1) / 100 × 100 = 25.
                     pThis.CategoryCacheProgress = ((double)(nStart - 1) / (double)nTotalNumTemplates) * 100.0;
                 }
-            } while (nStart <= nTotalNumTemplates);
+                // A page with no templates ends the read, or it would be asked for again forever.
+                if (nNumItemsRead == 0 && !pThis.m_bRestartCurrentFetch)
+                {
+                    break;
+                }
+                // A refresh asked for during the last page is still carried out.
+            } while (nStart <= nTotalNumTemplates || pThis.m_bRestartCurrentFetch);
+            // The read has ended, so the cache is complete even when it holds nothing, and a
+            // refresh starts a new read rather than waiting for this one.
+            pThis.CategoryCacheProgress = 100;
             // Progress changes inside the loop are not announced. Listeners hear about progress
             // only after a restart and once the loop is finished.
             pThis.NotifyPropertyChanged("CategoryCacheProgress");
@@ -1016,11 +1052,14 @@ namespace SearchOnline
                     CachedMetaData metaData = null;
                     // The first metadata seen for a URI is kept, and later duplicates do not
                     // replace it.
-                    if (!m_FileToMetadata.TryGetValue(webItem.URI, out metaData))
+                    lock (m_FileToMetadata)
                     {
-                        metaData = new CachedMetaData(strLabel, strTemplateTypeName, strTemplateIndustryName, PageDimension,
-                            PageSizeName, PageOrientation, TemplateNumPages, ISided, TemplateFolds, TemplatePageWidth, TemplatePageHeight, nFileVersion);
-                        m_FileToMetadata.Add(webItem.URI, metaData);
+                        if (!m_FileToMetadata.TryGetValue(webItem.URI, out metaData))
+                        {
+                            metaData = new CachedMetaData(strLabel, strTemplateTypeName, strTemplateIndustryName, PageDimension,
+                                PageSizeName, PageOrientation, TemplateNumPages, ISided, TemplateFolds, TemplatePageWidth, TemplatePageHeight, nFileVersion);
+                            m_FileToMetadata.Add(webItem.URI, metaData);
+                        }
                     }
 
                     // Industries and template types share one dictionary keyed by name. The flag
@@ -1042,27 +1081,36 @@ namespace SearchOnline
         private void CacheCategory(string categoryName, WebItemViewModel item, bool bTemplateType)
         {
             SearchList<ISearchResultViewModel> itemList = null;
-            if (!m_CategoryDictionary.TryGetValue(categoryName, out itemList))
+            // The dictionary, the name lists and each item list are locked on themselves while
+            // they change, and their readers lock them the same way.
+            lock (m_CategoryDictionary)
             {
-                itemList = new SearchList<ISearchResultViewModel>();
-                m_CategoryDictionary.Add(categoryName, itemList);
-                if (bTemplateType)
+                if (!m_CategoryDictionary.TryGetValue(categoryName, out itemList))
                 {
-                    if (!m_TemplateTypes.Contains(categoryName))
+                    itemList = new SearchList<ISearchResultViewModel>();
+                    m_CategoryDictionary.Add(categoryName, itemList);
+                    if (bTemplateType)
                     {
-                        m_TemplateTypes.Add(categoryName);
+                        lock (m_TemplateTypes)
+                        {
+                            if (!m_TemplateTypes.Contains(categoryName))
+                            {
+                                m_TemplateTypes.Add(categoryName);
+                            }
+                        }
                     }
-                }
-                else
-                {
-                    if (!m_TemplateIndustries.Contains(categoryName))
+                    else
                     {
-                        m_TemplateIndustries.Add(categoryName);
+                        lock (m_TemplateIndustries)
+                        {
+                            if (!m_TemplateIndustries.Contains(categoryName))
+                            {
+                                m_TemplateIndustries.Add(categoryName);
+                            }
+                        }
                     }
                 }
             }
-            // Only the item list is locked. The dictionary and the name lists are changed without
-            // a lock, on the background thread.
             lock (itemList)
             {
                 itemList.Add(item);

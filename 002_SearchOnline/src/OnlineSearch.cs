@@ -479,6 +479,7 @@ namespace SearchOnline
 					// m_nTotalFolders.
 					nNumResults = Math.Min(TotalNumberResultsAvail, m_nNumResultsToGet);
 
+                    int nPassStart = nResultIndex;
                     foreach (XmlNode node in searchResults.SelectNodes("//multiRef | //node"))
                     {
                         if (this.CancellationPending)
@@ -503,7 +504,9 @@ namespace SearchOnline
                     // never reaches 95 here. StartSearch sets 100 afterwards. Integer division
                     // stops the movement once the gap is under 20.
                     Progress += (95 - Progress) / 20;
-                    if (this.CancellationPending)
+                    // A pass that read no result node ends the loop, or the same page would be
+                    // asked for again forever.
+                    if (this.CancellationPending || nResultIndex == nPassStart)
                     {
                         break;
                     }

@@ -107,6 +107,7 @@ namespace SearchLocal
                     m_FolderWatcher.Deleted += new FileSystemEventHandler(OnDeleted);
                     m_FolderWatcher.Renamed += new RenamedEventHandler(OnRename);
                     m_FolderWatcher.Error += new ErrorEventHandler(OnError);
+                    m_FolderWatcher.EnableRaisingEvents = true;
                 }
              }
             else
@@ -124,6 +125,8 @@ namespace SearchLocal
         protected override void OnDispose()
         {
             ListenForChanges(false);
+            // Releases the watcher's handle, also where the folder is gone and nothing was undone.
+            m_FolderWatcher.Dispose();
             base.OnDispose();
         }
 
@@ -314,6 +317,13 @@ namespace SearchLocal
             //  Also we don't get a create when we need one so we'll need to check if a new file
             //  fullfills the search and add it if it does
             bool bFileMatchesCriteria = CheckIfFileMatchesSearchCriteria(e.FullPath, ref shortCutTargetPath);
+
+            // A renamed folder moves every result below it, so the search is redone, as for a
+            // folder that appears.
+            if (Directory.Exists(e.FullPath))
+            {
+                StartUpdateTimer();
+            }
 
             // An existing result for the old path is re-pointed in place. A result that already
             // exists for the new path stops the method, so the rename adds no duplicate.

@@ -481,22 +481,22 @@ namespace SearchLocal
                 {
                     ReadMetaData();
                 }
-            }
-            CachedMetaData metadata = null;
-            // The lookup and the categorizing below run outside the lock, so calls from more than
-            // one thread can change the dictionary at the same time.
-            if (m_FileToMetadata.TryGetValue(filePath, out metadata))
-            {
+                CachedMetaData metadata = null;
+                // The lookup and the categorizing below run inside the lock too, so calls from
+                // more than one thread never change the dictionary at the same time.
+                if (m_FileToMetadata.TryGetValue(filePath, out metadata))
+                {
+                    return metadata;
+                }
+
+
+                // The file is parsed only on its first request. If it has no readable metadata,
+                // nothing is cached, so the method returns null and the file is parsed again on each
+                // later call.
+                CategorizeTemplate(filePath);
+                m_FileToMetadata.TryGetValue(filePath, out metadata); 
                 return metadata;
             }
-
-
-            // The file is parsed only on its first request. If it has no readable metadata,
-            // nothing is cached, so the method returns null and the file is parsed again on each
-            // later call.
-            CategorizeTemplate(filePath);
-            m_FileToMetadata.TryGetValue(filePath, out metadata); 
-            return metadata;
         }
 
         public Dictionary<string, SearchList<ISearchResultViewModel>> CategoryDictionary
@@ -629,8 +629,7 @@ namespace SearchLocal
 
                 CachedMetaData cachedMetaData = new CachedMetaData(title, type, industry, pageDimensions, pageSize, pageOrientation, numPages,
                                                                         sided, folds, pageWidth, pageHeight, coreVersion);
-                // Add throws if the path is already cached, for example when two threads
-                // categorize the same file; the catch below swallows that.
+                // Callers hold the lock, so the path is not cached yet.
                 m_FileToMetadata.Add(filePath, cachedMetaData);
             }
             catch (Exception)
@@ -641,20 +640,28 @@ namespace SearchLocal
 
         void AddCategory(string name, bool bIndustry)
         {
+            // Each list is locked on itself, as its readers lock it, since the lists are handed
+            // out and TemplateProvider merges online names into them.
             if (bIndustry)
             {
-                // Contains is case-sensitive, so the same name in different case makes separate
-                // entries.
-                if (false == m_TemplateIndustries.Contains(name))
+                lock (m_TemplateIndustries)
                 {
-                    m_TemplateIndustries.Add(name);
+                    // Contains is case-sensitive, so the same name in different case makes separate
+                    // entries.
+                    if (false == m_TemplateIndustries.Contains(name))
+                    {
+                        m_TemplateIndustries.Add(name);
+                    }
                 }
             }
             else
             {
-                if (false == m_TemplateTypes.Contains(name))
+                lock (m_TemplateTypes)
                 {
-                    m_TemplateTypes.Add(name);
+                    if (false == m_TemplateTypes.Contains(name))
+                    {
+                        m_TemplateTypes.Add(name);
+                    }
                 }
             }
         }

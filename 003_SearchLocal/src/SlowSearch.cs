@@ -58,7 +58,9 @@ namespace SearchLocal
             if (Tokens == null)
                 return;
 
-            Results.Clear();
+            // A refresh keeps the shown results, which are reconciled with the new ones below.
+            if (m_bIsRefreshing == false)
+                Results.Clear();
             List<ISearchResultViewModel> results = new List<ISearchResultViewModel>();
 
             // Buffer size 1 is set before the walk so UpdateUI starts from a fresh buffer on each

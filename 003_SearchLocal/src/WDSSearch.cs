@@ -39,7 +39,9 @@ namespace SearchLocal
 
         protected override void Start()
         {
-            Results.Clear();
+            // A refresh keeps the shown results, which are reconciled with the new ones below.
+            if (m_bIsRefreshing == false)
+                Results.Clear();
             m_nNumToBuffer = 1;
             Progress = 0;
 
@@ -155,10 +157,10 @@ namespace SearchLocal
                     catch (Exception) { }
                 }
                 reader.Close();
-
-                // Close out connection
-                connection.Close();
             }
+
+            // Close out connection
+            connection.Close();
 
             if (m_bIsRefreshing && CancellationPending==false)
             {

@@ -77,8 +77,8 @@ namespace Providers
         {
             get
             {
-                // This assumes the model is a FileSystemItem. A folder model would make this
-                // reference null.
+                // The model is a FileSystemItem; a folder model is a FileSystemFolder, which is one
+                // too.
                 FileSystemItem fileSystemItem = Model as FileSystemItem;
 
                 // Icons and fonts get no border unless a placeholder thumbnail is being shown.

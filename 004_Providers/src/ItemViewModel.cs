@@ -23,7 +23,7 @@ namespace Providers {
             m_Model = model;
 
             // Computed once here, so that NotifyFontChange can skip items that are not fonts.
-            m_bIsFontFile = !(model is ISearchFolder) && FontUtils.IsFontFile(model.URI);
+            m_bIsFontFile = model != null && !(model is ISearchFolder) && FontUtils.IsFontFile(model.URI);
 
             if (m_Model != null) {
                 m_Model.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ModelPropertyChanged);

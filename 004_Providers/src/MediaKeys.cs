@@ -41,7 +41,8 @@ namespace Providers
                     {
                         try
                         {
-                            RegistryKey diskKey = media.OpenSubKey(diskName);
+                            // using closes the key also where reading its values throws
+                            using (RegistryKey diskKey = media.OpenSubKey(diskName))
                             if (diskKey != null)
                             {
                                 string sLabel = (string)diskKey.GetValue("VolumeLabel");

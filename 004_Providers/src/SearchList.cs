@@ -88,17 +88,15 @@ namespace Providers
         }
 
         /// <summary>
-        /// Raises one Add event for the whole range, starting at the old count. For example, adding
-        /// 3 items to a list of 5 reports index 5.
+        /// Raises one Add event for each item, since collection views take no change of several
+        /// items. For example, adding 3 items to a list of 5 reports indexes 5, 6 and 7.
         /// </summary>
         public void AddRange(List<T> collection)
         {
-            int index = _list.Count;
-            _list.AddRange(collection);
-            Notify(new NotifyCollectionChangedEventArgs(
-                       NotifyCollectionChangedAction.Add,
-                       collection,
-                       index));
+            foreach (T item in collection)
+            {
+                Add(item);
+            }
         }
 
         /// <summary>

@@ -84,7 +84,11 @@ namespace Providers
         {
             InitializeCyrofenContentSearchProvider(boxInfo.CanUseInternet && ContentOnline, boxInfo.AppLangDir);
             InitializeMediaCollection(boxInfo.Media, boxInfo.AppLangDir, ContentOnline);
-            LocalSearchProvider.Language = boxInfo.AppLangDir;
+            // LocalSearchProvider stays null where Searches holds no SearchLocal.dll.
+            if (LocalSearchProvider != null)
+            {
+                LocalSearchProvider.Language = boxInfo.AppLangDir;
+            }
             foreach (IProvider libraryProvider in OnlineLibraryProviders)
             {
                 libraryProvider.Language = boxInfo.AppLangDir;
@@ -110,8 +114,8 @@ namespace Providers
                     string[] rgstrDlls = Directory.GetFiles(strSearches, "*.dll");
                     foreach (string strDll in rgstrDlls)
                     {
-                        // If loading a DLL or creating one of its types fails, the remaining types
-                        // of that DLL are skipped.
+                        // If loading a DLL fails, the DLL is skipped; if creating one of its types
+                        // fails, only that type is.
                         try
                         {
                             // Load assembly
@@ -122,20 +126,27 @@ namespace Providers
                                 if (type.GetCustomAttributes(
                                     typeof(SearchProviderAttribute), true).Length > 0)
                                 {
-                                    // The cast throws if the type does not implement IProvider,
-                                    // and a type without a public parameterless constructor also
-                                    // throws.
-                                    IProvider providerInfo = CreateProvider(asm, type.FullName);
-                                    if (providerInfo.IsLibrary)
+                                    try
                                     {
-                                        if (providerInfo.IsRegisterable)
+                                        // The cast throws if the type does not implement IProvider,
+                                        // and a type without a public parameterless constructor also
+                                        // throws.
+                                        IProvider providerInfo = CreateProvider(asm, type.FullName);
+                                        if (providerInfo.IsLibrary)
                                         {
-                                            providers.Add(providerInfo);
+                                            if (providerInfo.IsRegisterable)
+                                            {
+                                                providers.Add(providerInfo);
+                                            }
+                                            else
+                                            {
+                                                LegacyContentDiscProviders.Add(providerInfo);
+                                            }
                                         }
-                                        else
-                                        {
-                                            LegacyContentDiscProviders.Add(providerInfo);
-                                        }
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        string strSource = e.Source;
                                     }
                                 }
                             }
@@ -152,7 +163,7 @@ namespace Providers
                 string strSource = e.Source;
             }
 
-            // Added in one call, so listeners get a single Add event rather than one per provider.
+            // Added in one call; listeners get an Add event per provider.
             OnlineLibraryProviders.AddRange(providers);
             NotifyPropertyChanged("OnlineLibraryProviders");
         }

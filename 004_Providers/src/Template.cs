@@ -219,21 +219,31 @@ namespace Providers
                 // industries.
                 if (CyrofenContentProvider.IsAvailable && Types.Count > 0 && Industries.Count > 0)
                 {
-                    foreach (string templateType in Types)
+                    // Every list is locked on itself while it is read or changed, as the providers
+                    // that fill them lock them, so two merges never add the same name twice.
+                    lock (Types)
+                    lock (m_TemplateTypes)
                     {
-                        // Comparison is exact and case-sensitive, so entries differing only in
-                        // case are both kept.
-                        if (m_TemplateTypes.FindIndex(val => templateType == val) == -1)
+                        foreach (string templateType in Types)
                         {
-                            m_TemplateTypes.Add(templateType);
+                            // Comparison is exact and case-sensitive, so entries differing only in
+                            // case are both kept.
+                            if (m_TemplateTypes.FindIndex(val => templateType == val) == -1)
+                            {
+                                m_TemplateTypes.Add(templateType);
+                            }
                         }
                     }
 
-                    foreach (string templateIndustry in Industries)
+                    lock (Industries)
+                    lock (m_TemplateIndustries)
                     {
-                        if (m_TemplateIndustries.FindIndex(val => templateIndustry == val) == -1)
+                        foreach (string templateIndustry in Industries)
                         {
-                            m_TemplateIndustries.Add(templateIndustry);
+                            if (m_TemplateIndustries.FindIndex(val => templateIndustry == val) == -1)
+                            {
+                                m_TemplateIndustries.Add(templateIndustry);
+                            }
                         }
                     }
                 }

@@ -226,11 +226,15 @@ namespace Providers {
 
                 if (!m_bMyTemplates) {
                     //Validate FilterName
-                    if ((bIsTypeSearch && !m_Provider.GetTemplateTypes().Exists(existingItem => existingItem == TemplateType)) ||
-                        (!bIsTypeSearch && !m_Provider.GetTemplateIndustries().Exists(existingItem => existingItem == TemplateIndustry))) {
-                        // The filter name must match one of the provider's known types or
-                        // industries exactly.
-                        return false;   //Invalid Filter, skip as no results are expected.
+                    // The lists are locked on themselves, as the providers that fill them lock them.
+                    lock (m_Provider.GetTemplateTypes())
+                    lock (m_Provider.GetTemplateIndustries()) {
+                        if ((bIsTypeSearch && !m_Provider.GetTemplateTypes().Exists(existingItem => existingItem == TemplateType)) ||
+                            (!bIsTypeSearch && !m_Provider.GetTemplateIndustries().Exists(existingItem => existingItem == TemplateIndustry))) {
+                            // The filter name must match one of the provider's known types or
+                            // industries exactly.
+                            return false;   //Invalid Filter, skip as no results are expected.
+                        }
                     }
                 } else if (Sources == SearchSource.OnlineOnly) {        // My Templates doesn't support online
                     return false;
@@ -378,7 +382,11 @@ namespace Providers {
                     }
                     // Get the category cache results from OnlineCategory - is synchronous
                     string id = ((TemplateType != null) && (TemplateType != "")) ? TemplateType : TemplateIndustry;
-                    m_Provider.CyrofenContentProvider.CategoryDictionary.TryGetValue(id, out results);
+                    Dictionary<string, SearchList<ISearchResultViewModel>> categories = m_Provider.CyrofenContentProvider.CategoryDictionary;
+                    // The dictionary is locked on itself, as the provider filling it locks it.
+                    lock (categories) {
+                        categories.TryGetValue(id, out results);
+                    }
                     if (results != null) {
                         // The cache list is locked while it is read, so it cannot change during
                         // the loop.
@@ -431,6 +439,15 @@ namespace Providers {
             // Shared workers raise this event for every search subscribed to them, so a search
             // that did not initialise ignores it.
             if (!m_bInitSearch) {
+                return;
+            }
+
+            // A worker this search does not use, or one now running another search's keywords,
+            // serves some other search.
+            ITemplateSearch worker = (sender == m_Provider.LocalSearch.Results) ? m_Provider.LocalSearch : m_Provider.OnlineSearch;
+            bool bUsesWorker = (worker == m_Provider.LocalSearch) ? Sources != SearchSource.OnlineOnly
+                                                                  : Sources != SearchSource.LocalOnly && !m_bMyTemplates;
+            if (!bUsesWorker || worker.Keywords != Keywords) {
                 return;
             }
 
@@ -512,9 +529,11 @@ namespace Providers {
             }
 
             // An exact URI that is already present is skipped before the metadata lookup. This
-            // check runs outside the results lock.
-            if (Results.FindIndex(existingItem => existingItem != null && existingItem.URI == result.URI) != -1)
-                return;
+            // check takes the results lock too, as another thread may be changing them.
+            lock (m_ModifyingResultsLock) {
+                if (Results.FindIndex(existingItem => existingItem != null && existingItem.URI == result.URI) != -1)
+                    return;
+            }
 
             CachedMetaData newMeta = m_Provider.GetCachedMetaData(result.URI);
 
@@ -534,11 +553,12 @@ namespace Providers {
 
             if (!m_bMyTemplates) {
                 bool industryFilterIsDefined = (TemplateIndustry != null) && (TemplateIndustry != "");
-                // When an industry is set, only the industry is compared and the type is ignored.
+                bool typeFilterIsDefined = (TemplateType != null) && (TemplateType != "");
+                // When both are set, both must match, since InitSearch validated the type.
                 if (industryFilterIsDefined && newMeta.Industry != TemplateIndustry) {
                     return;
                 }
-                if (!industryFilterIsDefined && newMeta.Type != TemplateType) {
+                if ((typeFilterIsDefined || !industryFilterIsDefined) && newMeta.Type != TemplateType) {
                     return;
                 }
             }

@@ -140,8 +140,9 @@ namespace SearchFotolia
                     // Marked as background so a slow network call never keeps the process alive at
                     // shutdown.
                     thread.IsBackground = true;
-                    thread.Start(this);
+                    // Set before the check starts, so its answer is never overwritten.
                     m_IsAvailable = false;
+                    thread.Start(this);
                 }
                 return (bool)m_IsAvailable;
             }

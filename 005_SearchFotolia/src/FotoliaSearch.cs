@@ -51,7 +51,7 @@ namespace SearchFotolia
 
             // Unknown or null language codes fall back to the API host; both "CT" and "CS" point
             // at the same site.
-            m_LangWebSite = (langMapping.ContainsKey(language) ? (string)langMapping[language] : "api.fotolia.com");
+            m_LangWebSite = (language != null && langMapping.ContainsKey(language) ? (string)langMapping[language] : "api.fotolia.com");
 
             switch (language)
             {
@@ -147,6 +147,9 @@ namespace SearchFotolia
                     // whichever is smaller. For example, with 120 available, 25 held and 50
                     // requested, the cap is 50.
                     nTotalResults = Math.Min(TotalNumberResultsAvail - Results.Count, m_nNumResultsToGet);
+                    // Nothing is left to load once every available result is shown.
+                    if (nTotalResults <= 0)
+                        break;
 
                     foreach (DictionaryEntry item in nReturn)
                     {

@@ -162,10 +162,10 @@ namespace SearchiStockPhoto
                     // sets the real value and raises the change notification.
                     Thread t = new Thread(CheckAvailability);
                     t.IsBackground = true;
-                    t.Start(this);
-                    // Set before returning so repeated reads while the probe runs do not start
-                    // more threads.
+                    // Set before the probe starts so repeated reads while it runs do not start
+                    // more threads, and its answer is never overwritten.
                     m_IsAvailable = false;
+                    t.Start(this);
                 }
                 return m_IsAvailable.Value;
             }
@@ -198,7 +198,7 @@ namespace SearchiStockPhoto
                     XmlNode resp = dom.SelectSingleNode("//text");
                     // The service echoes the text it was sent, so only an exact "Success" round
                     // trip counts as reachable.
-                    if (resp.InnerText == "Success")
+                    if (resp != null && resp.InnerText == "Success")
                     {
                         searchProvider.IsAvailable = true;
                         return;
@@ -207,6 +207,7 @@ namespace SearchiStockPhoto
                 catch (XmlRpcFaultException) { }
                 catch (XmlRpcException) { }
                 catch (WebException) { }
+                catch (XmlException) { }
             }
             searchProvider.IsAvailable = false;
         }
@@ -275,7 +276,7 @@ namespace SearchiStockPhoto
 
             // Language codes not in the table, such as an unset language, fall back to the English
             // site.
-            m_LangWebSite = cultureInfo.ContainsKey(language) ? (string)cultureInfo[language] : "www.istockphoto.com";
+            m_LangWebSite = language != null && cultureInfo.ContainsKey(language) ? (string)cultureInfo[language] : "www.istockphoto.com";
         }
 
         ~iStockPhotoSearch()

@@ -91,6 +91,10 @@ namespace SearchProviders.Tests
       Assert.Equal(new[] { "*.cdt" }, search.Tokens);
       Assert.Matches(search.RegularExp, "anything.cdt");
 
+      search = NewSearch(m_Folder, "(red");
+      Assert.Matches(search.RegularExp, "(red) car.cdt");
+      Assert.DoesNotMatch(search.RegularExp, "red car.cdt");
+
       search = NewSearch(m_Folder, "AND OR");
       Assert.Null(search.Tokens);
       Assert.Null(search.RegularExp);

@@ -1,8 +1,10 @@
 using Cyrofen.Utilities;
+using Cyrofen.Utilities.NativeTypes;
 
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
@@ -101,6 +103,14 @@ namespace SearchProviders.Tests
       FileUtils.PackageTrayIO.CloseAccessFile(accessFile);
       Assert.False(File.Exists(accessFile));
       FileUtils.PackageTrayIO.CloseAccessFile(null);
+    }
+
+    [Fact]
+    public void ShellStringResultsHaveTheNativeLayout()
+    {
+      // the union follows uType at pointer alignment and holds MAX_PATH bytes of inline text
+      Assert.Equal(IntPtr.Size, Marshal.OffsetOf(typeof(STRRET), "Data").ToInt32());
+      Assert.Equal(IntPtr.Size == 8 ? 272 : 264, Marshal.SizeOf(typeof(STRRET)));
     }
 
     [Fact]

@@ -47,7 +47,9 @@ namespace Providers.Helpers
             // never ends up with OnSearch and OnRefresh subscribed together.
             StopSearch();
 
-            if (CanSearch)
+            // As in RefreshSearch, an asynchronous start waits for no previous run to end: while
+            // the worker is still busy RunWorkerAsync would throw, so the start is refused.
+            if (CanSearch && !(bAsync && Running))
             {
                 AsyncSearch = bAsync;
                 if (bAsync)
@@ -77,6 +79,8 @@ namespace Providers.Helpers
             // does not end the previous run at once, hence the Running check.
             if (CanSearch && !Running)
             {
+                // A refresh always runs on the worker, so StopSearch can cancel it.
+                AsyncSearch = true;
                 _worker.DoWork += new DoWorkEventHandler(OnRefresh);
                 _worker.RunWorkerAsync();
                 NotifyPropertyChanged("Running");
@@ -290,7 +294,7 @@ namespace Providers.Helpers
                             // Words of a phrase are joined with single spaces and keep their quote
                             // characters, which RegularExp uses to recognise a phrase.
                             quotedString += tokens[i];
-                            if (bQuotesClosed)
+                            if (bQuotesClosed || i == end)
                             {
                                 m_Tokens.Add(quotedString);
                                 quotedString = "";
@@ -350,9 +354,11 @@ namespace Providers.Helpers
                             {
                                 // A phrase must match as whole words with any whitespace between
                                 // them, so "\"big red\"" matches "big   red" but not "bigred".
-                                // Terms are not regex-escaped, so characters such as "." or "*" in
-                                // keywords keep their regex meaning.
-                                tok = "(?<!\\w)" + token.Replace("\"", "").Replace(" ", "\\s+") + "(?!\\w)";
+                                tok = "(?<!\\w)" + Wildcards(token.Replace("\"", "")).Replace("\\ ", "\\s+") + "(?!\\w)";
+                            }
+                            else
+                            {
+                                tok = Wildcards(token);
                             }
 
                             if (search.Length > 0)
@@ -400,6 +406,15 @@ namespace Providers.Helpers
             }
         }
         #endregion Properties
+
+        /// <summary>
+        /// A keyword as a regex: its characters stand for themselves, but "*" matches any run of
+        /// characters and "?" any one, as in file names.
+        /// </summary>
+        private static string Wildcards(string keyword)
+        {
+            return Regex.Escape(keyword).Replace("\\*", ".*").Replace("\\?", ".");
+        }
 
         #region Events
         //***********************************************************
