@@ -46,6 +46,7 @@ namespace SearchProviders.Tests
       search.Release.Set();
       Assert.True(search.StartSearch(false));
 
+      search.Entered.Reset();
       search.Release.Reset();
       search.Done.Reset();
       Assert.True(search.RefreshSearch());
