@@ -695,14 +695,7 @@ namespace SearchOnline
                     // The template category cache fully populated, then dump it so we can re-fetch all
                     if (CategoryCacheProgress == 100)
                     {
-                        lock (m_FileToMetadata)
-                        {
-                            m_FileToMetadata.Clear();
-                        }
-                        lock (m_CategoryDictionary)
-                        {
-                            m_CategoryDictionary.Clear();
-                        }
+                        ClearCategoryCache();
                         m_bStartReadAllTemplatesOnBackground = false;
 
                         CategoryCacheProgress = 0;
@@ -818,6 +811,22 @@ namespace SearchOnline
             }
         }
 
+        /// <summary>
+        /// Empties the metadata and the category dictionary, each under its own lock, as their
+        /// readers take it.
+        /// </summary>
+        private void ClearCategoryCache()
+        {
+            lock (m_FileToMetadata)
+            {
+                m_FileToMetadata.Clear();
+            }
+            lock (m_CategoryDictionary)
+            {
+                m_CategoryDictionary.Clear();
+            }
+        }
+
         static void ReadAllTemplateMetaData(object param)
         {
             OnlineProvider pThis = (OnlineProvider)param;
@@ -828,14 +837,7 @@ namespace SearchOnline
             {
                 if (pThis.m_bRestartCurrentFetch)
                 {
-                    lock (pThis.m_CategoryDictionary)
-                    {
-                        pThis.m_CategoryDictionary.Clear();
-                    }
-                    lock (pThis.m_FileToMetadata)
-                    {
-                        pThis.m_FileToMetadata.Clear();
-                    }
+                    pThis.ClearCategoryCache();
                     pThis.CategoryCacheProgress = 0;
                     pThis.NotifyPropertyChanged("CategoryCacheProgress");
 

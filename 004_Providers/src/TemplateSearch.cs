@@ -226,11 +226,10 @@ namespace Providers {
 
                 if (!m_bMyTemplates) {
                     //Validate FilterName
-                    // The lists are locked on themselves, as the providers that fill them lock them.
-                    lock (m_Provider.GetTemplateTypes())
-                    lock (m_Provider.GetTemplateIndustries()) {
-                        if ((bIsTypeSearch && !m_Provider.GetTemplateTypes().Exists(existingItem => existingItem == TemplateType)) ||
-                            (!bIsTypeSearch && !m_Provider.GetTemplateIndustries().Exists(existingItem => existingItem == TemplateIndustry))) {
+                    // The list is locked on itself, as the providers that fill it lock it.
+                    List<string> filters = bIsTypeSearch ? m_Provider.GetTemplateTypes() : m_Provider.GetTemplateIndustries();
+                    lock (filters) {
+                        if (!filters.Contains(sFilter)) {
                             // The filter name must match one of the provider's known types or
                             // industries exactly.
                             return false;   //Invalid Filter, skip as no results are expected.
@@ -377,12 +376,13 @@ namespace Providers {
                 }
                 SearchList<ISearchResultViewModel> results = null; ;
                 if (m_Provider.CyrofenContentProvider.IsAvailable) {
-                    if (m_Provider.CyrofenContentProvider.CategoryDictionary == null) {
+                    // Read once, as a refresh may null it meanwhile.
+                    Dictionary<string, SearchList<ISearchResultViewModel>> categories = m_Provider.CyrofenContentProvider.CategoryDictionary;
+                    if (categories == null) {
                         return;
                     }
                     // Get the category cache results from OnlineCategory - is synchronous
                     string id = ((TemplateType != null) && (TemplateType != "")) ? TemplateType : TemplateIndustry;
-                    Dictionary<string, SearchList<ISearchResultViewModel>> categories = m_Provider.CyrofenContentProvider.CategoryDictionary;
                     // The dictionary is locked on itself, as the provider filling it locks it.
                     lock (categories) {
                         categories.TryGetValue(id, out results);
