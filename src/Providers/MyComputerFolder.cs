@@ -101,8 +101,8 @@ namespace Providers
             get
             {
                 // The icon is looked up again on every access.
-                int rgfI = Cyrofen.Utilities.ShellUtils.GetFolderIconIndex(CSIDL.CSIDL_DRIVES);
-                return Cyrofen.Utilities.ShellUtils.GetFolderIcon(rgfI, SHIL.SHIL_SMALL);
+                int iconIndex = Cyrofen.Utilities.ShellUtils.GetFolderIconIndex(CSIDL.CSIDL_DRIVES);
+                return Cyrofen.Utilities.ShellUtils.GetFolderIcon(iconIndex, SHIL.SHIL_SMALL);
             }
         }
 

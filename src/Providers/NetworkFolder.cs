@@ -137,8 +137,8 @@ namespace Providers
         {
             get
             {
-                int rgfI = Cyrofen.Utilities.ShellUtils.GetFolderIconIndex(CSIDL.CSIDL_NETWORK);
-                return Cyrofen.Utilities.ShellUtils.GetFolderIcon(rgfI, SHIL.SHIL_SMALL);
+                int iconIndex = Cyrofen.Utilities.ShellUtils.GetFolderIconIndex(CSIDL.CSIDL_NETWORK);
+                return Cyrofen.Utilities.ShellUtils.GetFolderIcon(iconIndex, SHIL.SHIL_SMALL);
             }
         }
 

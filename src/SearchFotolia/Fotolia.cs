@@ -163,8 +163,8 @@ namespace SearchFotolia
             Fotolia fotolia = (Fotolia)param;
             uint flags = 0;
             // Skips the remote call entirely when the machine reports no connection.
-            bool bInt = NativeMethods.InternetGetConnectedState(ref flags, 0);
-            if (bInt)
+            bool bConnected = NativeMethods.InternetGetConnectedState(ref flags, 0);
+            if (bConnected)
             {
                 FotoliaProxy proxy = CookComputing.XmlRpc.XmlRpcProxyGen.Create<FotoliaProxy>();
                 try

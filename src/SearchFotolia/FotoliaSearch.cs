@@ -112,7 +112,7 @@ namespace SearchFotolia
             FotoliaProxy proxy = CookComputing.XmlRpc.XmlRpcProxyGen.Create<FotoliaProxy>();
             try
             {
-                Filters nFilters = new Filters(m_bIncludeVectors, m_bIncludeBitmaps);
+                Filters filters = new Filters(m_bIncludeVectors, m_bIncludeBitmaps);
 
                 // Tokens are joined with a trailing space; when there are none the query is
                 // skipped.
@@ -134,10 +134,10 @@ namespace SearchFotolia
                 {
                     // The counter advances before the call, so a page whose call throws is not
                     // retried on the next OnSearch.
-                    int nPage = nLimit * m_nNextPageToLoad++;
-                    SearchParams nSearchParams = new SearchParams(strWords, m_LangID, nLimit, nPage, nFilters);
-                    CookComputing.XmlRpc.XmlRpcStruct nReturn = proxy.Search("YOUR_API_KEY", nSearchParams);
-                    nTotalResults = Convert.ToInt32(nReturn["nb_results"]);
+                    int nOffset = nLimit * m_nNextPageToLoad++;
+                    SearchParams searchParams = new SearchParams(strWords, m_LangID, nLimit, nOffset, filters);
+                    CookComputing.XmlRpc.XmlRpcStruct searchResults = proxy.Search("YOUR_API_KEY", searchParams);
+                    nTotalResults = Convert.ToInt32(searchResults["nb_results"]);
                     if (nTotalResults <= 0)
                         break;
 
@@ -151,7 +151,7 @@ namespace SearchFotolia
                     if (nTotalResults <= 0)
                         break;
 
-                    foreach (DictionaryEntry item in nReturn)
+                    foreach (DictionaryEntry item in searchResults)
                     {
                         if (CancellationPending)
                             break;

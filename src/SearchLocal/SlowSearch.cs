@@ -246,7 +246,7 @@ namespace SearchLocal
                 // Search for files now
                 //
 
-                Boolean bFiltering = (m_includeIfNotTheseFilterList.Count > 0);
+                Boolean bIncludeOtherFiles = (m_includeIfNotTheseFilterList.Count > 0);
 
                 // Any access or IO failure while listing abandons this folder silently and leaves
                 // earlier results in place.
@@ -266,13 +266,13 @@ namespace SearchLocal
 
 
 
-                    String preview = null;
+                    String shortCutTargetPath = null;
 
-                    // CanAddSearchResult applies the exclusion filters and may fill in preview
-                    // text.
-                    if (CanAddSearchResult(file, bFiltering, ref preview))
+                    // CanAddSearchResult applies the exclusion filters and gives a shortcut's
+                    // target.
+                    if (CanAddSearchResult(file, bIncludeOtherFiles, ref shortCutTargetPath))
                     {
-                        results.Add(new FileSystemItemViewModel(file, preview));
+                        results.Add(new FileSystemItemViewModel(file, shortCutTargetPath));
                     }
 
                     // No reason to lock the UI / update too frequently

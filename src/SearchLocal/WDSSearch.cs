@@ -105,7 +105,7 @@ namespace SearchLocal
             // index is not queried.
             if (IsBrowsing == false || m_searchScope is MyComputerFolder == false)
             {
-                Boolean bFiltering = (m_includeIfNotTheseFilterList.Count > 0);
+                Boolean bIncludeOtherFiles = (m_includeIfNotTheseFilterList.Count > 0);
                 OleDbCommand command = new OleDbCommand(sql, connection);
                 OleDbDataReader reader = command.ExecuteReader();
                 while (reader.Read())
@@ -139,11 +139,11 @@ namespace SearchLocal
                         if (m_bIncludeFolders && IsBrowsing && Directory.Exists(file))
                             continue;
 
-                        String preview = null;
+                        String shortCutTargetPath = null;
 
-                        if (CanAddSearchResult(file, bFiltering, ref preview))
+                        if (CanAddSearchResult(file, bIncludeOtherFiles, ref shortCutTargetPath))
                         {
-                            results.Add(new FileSystemItemViewModel(file, preview));
+                            results.Add(new FileSystemItemViewModel(file, shortCutTargetPath));
                         }
 
                         // No reason to lock the UI / update too frequently
@@ -211,11 +211,11 @@ namespace SearchLocal
             
             foreach (ISearchFolder subfolder in m_searchScope.Subfolders)
             {
-                String preview = null;
+                String shortCutTargetPath = null;
 
-                if (CanAddSearchResult(subfolder.Path, false, ref preview))
+                if (CanAddSearchResult(subfolder.Path, false, ref shortCutTargetPath))
                 {
-                    results.Add(new FileSystemItemViewModel(subfolder.Path, preview));
+                    results.Add(new FileSystemItemViewModel(subfolder.Path, shortCutTargetPath));
                 }
             }
         }

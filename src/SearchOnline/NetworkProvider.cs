@@ -25,7 +25,7 @@ namespace SearchOnline
     private ISearchFolder m_RootFolder;
     private NetworkContentDatabase m_Database;
     private bool? m_IsAvailable = null;
-    private int m_FileFormatVersionSupported_;
+    private int m_FileFormatVersionSupported;
     private List<string> m_TemplateTypes = null;
     private List<string> m_TemplateIndustries = null;
     private Dictionary<string, CachedMetaData> m_FileToMetadata = null;
@@ -267,8 +267,8 @@ namespace SearchOnline
 
     public int FileFormatVersionSupported
     {
-      get { return m_FileFormatVersionSupported_; }
-      set { m_FileFormatVersionSupported_ = value; }
+      get { return m_FileFormatVersionSupported; }
+      set { m_FileFormatVersionSupported = value; }
     }
     public object Badge(int badgeIndex)
     {
@@ -465,11 +465,11 @@ namespace SearchOnline
         FileSystemItemViewModel newItem = new FileSystemItemViewModel(filePath, null, title);
 
         // add a new batch of results to our category model
-        SearchList<ISearchResultViewModel> category1List = null;
-        if (!m_CategoryDictionary.TryGetValue(categoryName, out category1List))
+        SearchList<ISearchResultViewModel> categoryList = null;
+        if (!m_CategoryDictionary.TryGetValue(categoryName, out categoryList))
         {
-          category1List = new SearchList<ISearchResultViewModel>();
-          m_CategoryDictionary.Add(categoryName, category1List);
+          categoryList = new SearchList<ISearchResultViewModel>();
+          m_CategoryDictionary.Add(categoryName, categoryList);
           // A category name enters the type or industry list only when first seen, so each list
           // has no duplicates, in database row order.
           if (category == NetworkContentDatabase.TemplateCategory.Type)
@@ -481,7 +481,7 @@ namespace SearchOnline
             m_TemplateIndustries.Add(categoryName);
           }
         }
-        category1List.Add(newItem);
+        categoryList.Add(newItem);
 
         // and the mapping of the file to it's meta data we've worked so hard to find
         CachedMetaData metaData = null;

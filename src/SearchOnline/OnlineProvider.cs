@@ -998,7 +998,7 @@ namespace SearchOnline
                 String PageSizeName = "";
                 String PageOrientation = "";
                 String TemplateNumPages = "";
-                String ISided = "";
+                String TemplateSided = "";
                 String TemplateFolds = "";
                 String TemplatePageWidth = "";
                 String TemplatePageHeight = "";
@@ -1012,7 +1012,7 @@ namespace SearchOnline
                     PageSizeName = metadata.SelectSingleNode("metadata/PageSizeName").InnerText;
                     PageOrientation = metadata.SelectSingleNode("metadata/PageOrientation").InnerText;
                     TemplateNumPages = metadata.SelectSingleNode("metadata/NumPages").InnerText;
-                    ISided = metadata.SelectSingleNode("metadata/Sided").InnerText;
+                    TemplateSided = metadata.SelectSingleNode("metadata/Sided").InnerText;
                     TemplateFolds = metadata.SelectSingleNode("metadata/Folds").InnerText;
                     TemplatePageWidth = metadata.SelectSingleNode("metadata/PageWidth").InnerText;
                     TemplatePageHeight = metadata.SelectSingleNode("metadata/PageHeight").InnerText;
@@ -1059,7 +1059,7 @@ namespace SearchOnline
                         if (!m_FileToMetadata.TryGetValue(webItem.URI, out metaData))
                         {
                             metaData = new CachedMetaData(strLabel, strTemplateTypeName, strTemplateIndustryName, PageDimension,
-                                PageSizeName, PageOrientation, TemplateNumPages, ISided, TemplateFolds, TemplatePageWidth, TemplatePageHeight, nFileVersion);
+                                PageSizeName, PageOrientation, TemplateNumPages, TemplateSided, TemplateFolds, TemplatePageWidth, TemplatePageHeight, nFileVersion);
                             m_FileToMetadata.Add(webItem.URI, metaData);
                         }
                     }

@@ -302,12 +302,12 @@ namespace SearchiStockPhoto
 
                 ImagePropertyOption titleOption = new ImagePropertyOption("title", "true");
                 ImagePropertyOption thumbLink = new ImagePropertyOption("smallthumburl", "true");
-                ImagePropertyOption downlinkLink = new ImagePropertyOption("largethumburl", "true");
+                ImagePropertyOption largeThumbLink = new ImagePropertyOption("largethumburl", "true");
 
                 imagePropertyOptions = new object[3];
                 imagePropertyOptions[0] = titleOption;
                 imagePropertyOptions[1] = thumbLink;
-                imagePropertyOptions[2] = downlinkLink;
+                imagePropertyOptions[2] = largeThumbLink;
                 FileTypeSizePrice fileTypeSizePrice;
                 FileTypeSizePrice fileTypeSizePrice2;
 
@@ -362,12 +362,12 @@ namespace SearchiStockPhoto
 
                     XmlDocument selectedImageStrDom = new XmlDocument();
                     selectedImageStrDom.LoadXml(selectedImageStr);
-                    XmlNode l_ImageList = selectedImageStrDom.SelectSingleNode("//imageList");
-                    if (l_ImageList == null)
+                    XmlNode imageList = selectedImageStrDom.SelectSingleNode("//imageList");
+                    if (imageList == null)
                         return;
                     // A missing or non-positive total ends the search; a missing attribute would
                     // throw an exception that is not caught here.
-                    int totalItems = Convert.ToInt32(l_ImageList.Attributes["totalitems"].Value);
+                    int totalItems = Convert.ToInt32(imageList.Attributes["totalitems"].Value);
                     if (totalItems <= 0)
                         return;
                     TotalNumberResultsAvail = totalItems;
