@@ -97,21 +97,20 @@ namespace Providers
                 if (!File.Exists(Model.URI))
                     return false;
                 string extension = Path.GetExtension(Model.URI);
-                bool startImport = (string.Compare(extension, ".jpg",  true) == 0 ||
-                                    string.Compare(extension, ".png",  true) == 0 ||
-                                    string.Compare(extension, ".bmp",  true) == 0 ||
-                                    string.Compare(extension, ".tif",  true) == 0 ||
-                                    string.Compare(extension, ".gif",  true) == 0 ||
-                                    string.Compare(extension, ".ico",  true) == 0 ||
-                                    string.Compare(extension, ".wdp",  true) == 0 ||
-                                    string.Compare(extension, ".cdr",  true) == 0 ||
-                                    string.Compare(extension, ".cdt",  true) == 0 ||
-                                    string.Compare(extension, ".cmx",  true) == 0 ||
-                                    string.Compare(extension, ".des",  true) == 0 ||
-                                    string.Compare(extension, ".cpt",  true) == 0 ||
-                                    string.Compare(extension, ".otf",  true) == 0 ||
-                                    string.Compare(extension, ".ttf",  true) == 0);
-                return startImport;
+                return (string.Compare(extension, ".jpg",  true) == 0 ||
+                        string.Compare(extension, ".png",  true) == 0 ||
+                        string.Compare(extension, ".bmp",  true) == 0 ||
+                        string.Compare(extension, ".tif",  true) == 0 ||
+                        string.Compare(extension, ".gif",  true) == 0 ||
+                        string.Compare(extension, ".ico",  true) == 0 ||
+                        string.Compare(extension, ".wdp",  true) == 0 ||
+                        string.Compare(extension, ".cdr",  true) == 0 ||
+                        string.Compare(extension, ".cdt",  true) == 0 ||
+                        string.Compare(extension, ".cmx",  true) == 0 ||
+                        string.Compare(extension, ".des",  true) == 0 ||
+                        string.Compare(extension, ".cpt",  true) == 0 ||
+                        string.Compare(extension, ".otf",  true) == 0 ||
+                        string.Compare(extension, ".ttf",  true) == 0);
             }
         }
 
@@ -155,8 +154,7 @@ namespace Providers
     {
         public int Compare(ISearchResultViewModel item1, ISearchResultViewModel item2)
         {
-            int nReturn = String.Compare(item1.Title, item2.Title, true);
-            return nReturn;
+            return String.Compare(item1.Title, item2.Title, true);
         }
     }
 

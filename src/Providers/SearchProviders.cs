@@ -144,23 +144,20 @@ namespace Providers
                                             }
                                         }
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string strSource = e.Source;
                                     }
                                 }
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            string strSource = e.Source;
                         }
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string strSource = e.Source;
             }
 
             // Added in one call; listeners get an Add event per provider.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq;
 using System.IO;
 using System.Windows.Threading;
 using System.Windows.Controls;
@@ -374,7 +373,7 @@ namespace Providers {
                 if (CancellationPending) {
                     return;
                 }
-                SearchList<ISearchResultViewModel> results = null; ;
+                SearchList<ISearchResultViewModel> results = null;
                 if (m_Provider.CyrofenContentProvider.IsAvailable) {
                     // Read once, as a refresh may null it meanwhile.
                     Dictionary<string, SearchList<ISearchResultViewModel>> categories = m_Provider.CyrofenContentProvider.CategoryDictionary;

@@ -48,8 +48,8 @@ namespace SearchLocal
             List<ISearchResultViewModel> results = new List<ISearchResultViewModel>();
 
             CSearchManager manager = new CSearchManager();
-            CSearchCatalogManager catalog = (CSearchCatalogManager)manager.GetCatalog("SystemIndex");
-            CSearchQueryHelper queryHelper = (CSearchQueryHelper)catalog.GetQueryHelper();
+            CSearchCatalogManager catalog = manager.GetCatalog("SystemIndex");
+            CSearchQueryHelper queryHelper = catalog.GetQueryHelper();
             // Column order matters: the reader takes index 0 as the item URL and index 1 as the
             // file name.
             queryHelper.QuerySelectColumns = "System.ItemUrl,";

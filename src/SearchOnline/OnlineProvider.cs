@@ -568,9 +568,8 @@ namespace SearchOnline
         {
             downloadFolder = DownloadFolder(item.Model.UniqueName);
             // A comp is saved as a watermarked preview, so "flyer.cdt" becomes
-            // "flyer.cdt.Watermark.jpg". The extra ';' at the end of the line is an empty
-            // statement.
-            downloadFileName = !item.Model.IsComp ? item.Model.UniqueName : item.Model.UniqueName + ".Watermark.jpg"; ;
+            // "flyer.cdt.Watermark.jpg".
+            downloadFileName = !item.Model.IsComp ? item.Model.UniqueName : item.Model.UniqueName + ".Watermark.jpg";
             downloadFilePath = Path.Combine(downloadFolder, downloadFileName);
         }
 
@@ -853,7 +852,7 @@ namespace SearchOnline
                 {
                     // Progress is a percentage. For example, after the first batch of 25 out of
                     // 100 templates, nStart is 26, so the value is (26 − 1) / 100 × 100 = 25.
-                    pThis.CategoryCacheProgress = ((double)(nStart - 1) / (double)nTotalNumTemplates) * 100.0;
+                    pThis.CategoryCacheProgress = ((double)(nStart - 1) / nTotalNumTemplates) * 100.0;
                 }
                 // A page with no templates ends the read, or it would be asked for again forever.
                 if (nNumItemsRead == 0 && !pThis.m_bRestartCurrentFetch)

@@ -290,9 +290,6 @@ namespace SearchiStockPhoto
             if (CancellationPending)
                 return;
 
-            IProvider provider = Provider;
-
-
             iStockPhotoProxy proxy;
 
             proxy = XmlRpcProxyGen.Create<iStockPhotoProxy>();
@@ -308,8 +305,6 @@ namespace SearchiStockPhoto
                 imagePropertyOptions[0] = titleOption;
                 imagePropertyOptions[1] = thumbLink;
                 imagePropertyOptions[2] = largeThumbLink;
-                FileTypeSizePrice fileTypeSizePrice;
-                FileTypeSizePrice fileTypeSizePrice2;
 
                 int nArraySize = 0;
 
@@ -327,13 +322,11 @@ namespace SearchiStockPhoto
 
                 if (m_bIncludeVectors)
                 {
-                    fileTypeSizePrice = new FileTypeSizePrice("Illustration [Vector]", "All", "All");
-                    fileTypeSizePriceArray[j++] = fileTypeSizePrice;
+                    fileTypeSizePriceArray[j++] = new FileTypeSizePrice("Illustration [Vector]", "All", "All");
                 }
                 if (m_bIncludeBitmaps)
                 {
-                    fileTypeSizePrice2 = new FileTypeSizePrice("Image", "All", "All");
-                    fileTypeSizePriceArray[j++] = fileTypeSizePrice2;
+                    fileTypeSizePriceArray[j++] = new FileTypeSizePrice("Image", "All", "All");
                 }
 
 
@@ -390,7 +383,7 @@ namespace SearchiStockPhoto
                         string link = String.Concat("http://", m_LangWebSite, "/file_closeup.php?id=", node.Attributes["fileid"].Value, "&source=corelimage");
 
                         
-                        WebItemViewModel webResult = new WebItemViewModel(provider, title, null,
+                        WebItemViewModel webResult = new WebItemViewModel(Provider, title, null,
                             link, imgLarge, imgThumb, null, badge: 0);
 
                         webResult.Logo = m_LogoURI;
@@ -401,7 +394,7 @@ namespace SearchiStockPhoto
 
                     // Progress grows by 2000 divided by the target per page, e.g. a target of 50
                     // adds 40 per page.
-                    Progress += ((double)20/(double)numToTryToAdd)*100;
+                    Progress += ((double)20/numToTryToAdd)*100;
 
                     if (CancellationPending)
                         break;

@@ -207,8 +207,6 @@ namespace Providers.Helpers
             {
                 _Progress = value;
 
-                int hashCode = Results.GetHashCode();
-
                 if (ProgressChanged != null)
                 {
                     NotifyPropertyChanged("TotalNumberResultsAvail");
