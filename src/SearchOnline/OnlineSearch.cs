@@ -421,7 +421,8 @@ namespace SearchOnline
                                 break;
                             case AssetType.Vector:
                                 // One Vector type covers three server asset types. The parentheses
-                                // at 358 and 400 keep these ORs from binding to the preceding AND.
+                                // around the type list keep these ORs from binding to the preceding
+                                // AND.
                                 sSearch += "asset_type:vector OR asset_type:powerclip_frame OR asset_type:text_frame";
                                 break;
                             default:
@@ -526,7 +527,8 @@ namespace SearchOnline
 
             // The page advances even after an early return inside the try or a swallowed
             // exception, so the next call asks for the following page. The constructor for
-            // non-paging searches, and the check at 346, reset it to 0 on each search.
+            // non-paging searches, and the SupportsPaging check above, reset it to 0 on each
+            // search.
             m_nNextPageToLoad++;
         }
 
